@@ -98,6 +98,73 @@ internal static partial class Program
     }
 
 
+    private static SharedInstallerProgressForm SharedInstallProgress;
+
+    [STAThread]
+    private static void Main()
+    {
+        Application.EnableVisualStyles();
+        try
+        {
+            InstallNasAkiLauncherRuntime();
+            EnsureNasAkiWebViewRuntime();
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(ex.Message, "Dranonia", MessageBoxButtons.OK, MessageBoxIcon.Error);
+        }
+    }
+
+    private static string GetDefaultDesktopInstallDirectory()
+    {
+        return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Dranonia", "Desktop");
+    }
+
+    private static Form GetSharedInstallProgressForm()
+    {
+        if (SharedInstallProgress == null)
+            SharedInstallProgress = new SharedInstallerProgressForm { Text = "Dranonia 安装程序", ClientSize = new System.Drawing.Size(420, 60), StartPosition = FormStartPosition.CenterScreen };
+        return SharedInstallProgress;
+    }
+
+    private static void FinishSharedInstallProgress()
+    {
+        SharedInstallProgress.Finish();
+        SharedInstallProgress = null;
+    }
+
+    private static void RunNasAkiProcess(string fileName, string arguments, int timeoutMilliseconds)
+    {
+        using (Process process = Process.Start(new ProcessStartInfo(fileName, arguments) { UseShellExecute = false, CreateNoWindow = true }))
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            while (!process.WaitForExit(100))
+            {
+                if (watch.ElapsedMilliseconds > timeoutMilliseconds)
+                {
+                    process.Kill();
+                    throw new TimeoutException(Path.GetFileName(fileName) + " 运行超时，已停止。");
+                }
+                Application.DoEvents();
+            }
+            if (process.ExitCode != 0)
+                throw new InvalidOperationException(Path.GetFileName(fileName) + " 运行失败（退出代码 " + process.ExitCode + "），已停止运行。");
+        }
+    }
+
+    private static string QuotePowerShellArgument(string value)
+    {
+        return "'" + value.Replace("'", "''") + "'";
+    }
+
+    // One Windows command-line argument: backslashes before a quote or the closing quote are doubled.
+    private static string QuoteNasAkiArgument(string value)
+    {
+        string escaped = System.Text.RegularExpressions.Regex.Replace(value, @"(\\*)""", @"$1$1\""");
+        return "\"" + System.Text.RegularExpressions.Regex.Replace(escaped, @"(\\+)$", "$1$1") + "\"";
+    }
+
+
     private sealed class SharedInstallerProgressForm : Form
     {
         private bool allowDispose;
